@@ -63,8 +63,9 @@ Function RefreshServerItemsList(){
 
     $Servers = $Servers | Where-Object {$_.Name} | sort -Unique Name
 
-    $serverListBox.DataSource = $Servers.name
+    $serverListBox.DataSource = [string[]]$Servers.name
     $serverListBox.DisplayMember = ""Name""
+    $Global:Servers = $Servers
 }
 
 # Create a new form
@@ -134,7 +135,7 @@ $ImportOUMenuItem.Add_Click({
 
     # Get the OUs and add them to the list box
     $ous = Get-ADOrganizationalUnit -Filter *
-    $ouListBox.DataSource = $ous.DistinguishedName
+    $ouListBox.DataSource = [string[]]$ous.DistinguishedName
     $ouListBox.DisplayMember = ""Name""
 
     # Create a button to confirm the selection
@@ -159,7 +160,7 @@ $ImportOUMenuItem.Add_Click({
         $filteredous = $ous | Where-Object { $_.name -like ""*$searchText*"" }
 
         # Update the list box's data source
-        $ouListBox.DataSource = $filteredous.DistinguishedName
+        $ouListBox.DataSource = [string[]]$filteredous.DistinguishedName
         $ouListBox.DisplayMember = ""Name""
     })
 
@@ -364,7 +365,7 @@ $RemoveConfigMenuItem.Add_Click({
     $QDelConf = [System.Windows.Forms.MessageBox]::Show(""Press Yes to delete config"",""Delete config"", ""YesNo"" , ""Information"" , ""Button1"")
     if($QDelConf -eq ""Yes""){
         Remove-Item $ConfigPath\OU.Conf -Force
-        Remove-Item $ConfigPath\Standalone.Conf -Force
+        Remove-Item $ConfigPath\StandAlone.Conf -Force
     }
     RefreshServerItemsList
 })
@@ -419,7 +420,7 @@ $searchBox.Add_TextChanged({
     $filteredServers = $Servers | Where-Object { $_.name -like ""*$searchText*"" }
 
     # Update the list box's data source
-    $serverListBox.DataSource = $filteredServers.name
+    $serverListBox.DataSource = [string[]]$filteredServers.name
     $serverListBox.DisplayMember = ""Name""
 })
 
@@ -429,7 +430,7 @@ $serverListBox = New-Object System.Windows.Forms.ListBox
 $serverListBox.Location = New-Object System.Drawing.Point(15,30)
 $serverListBox.Size = New-Object System.Drawing.Size(205,300)
 $serverListBox.Font = New-Object System.Drawing.Font(""Lucida Console"",14,[System.Drawing.FontStyle]::Regular)
-$serverListBox.DataSource = $Servers.name
+$serverListBox.DataSource = [string[]]$Servers.name
 $serverListBox.DisplayMember = ""Name""
 $form.Controls.Add($serverListBox)
 
