@@ -26,45 +26,29 @@ public class Runspace
 }
 
 /// <summary>
-/// Runs the script added to it on a thread of its runspace's apartment state.
+/// Runs its script on a thread of its runspace's apartment state, and keeps the script itself
+/// where the host adds it to the pipeline's commands.
 /// </summary>
 public class Pipeline
 {
     internal Runspace runspace;
+    string script = "";
 
-    public CommandCollection Commands { get; } = new CommandCollection();
+    public Pipeline Commands => this;
+
+    public void AddScript(string text) => script += text;
 
     /// <summary>
-    /// Returns when the script ends; a parse error reaches the caller as the engine's would.
+    /// Returns when the script ends. The whole script is parsed first, so a parse error stops all
+    /// of it, on the caller's thread as the engine's would.
     /// </summary>
     public void Invoke()
     {
-        Exception error = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                new Interpreter().Execute(Commands.Script);
-            }
-            catch (Exception e)
-            {
-                error = e;
-            }
-        });
+        var interpreter = new Interpreter();
+        var main = interpreter.Parse(script);
+        var thread = new Thread(() => interpreter.Run(main));
         thread.SetApartmentState(runspace.ApartmentState);
         thread.Start();
         thread.Join();
-        if (error != null)
-            throw error;
     }
-}
-
-/// <summary>
-/// The script text that a pipeline runs.
-/// </summary>
-public class CommandCollection
-{
-    internal string Script = "";
-
-    public void AddScript(string script) => Script += script;
 }
