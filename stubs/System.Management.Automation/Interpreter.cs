@@ -1,5 +1,5 @@
-// Stand-in for the PowerShell engine: parses a whole script into closures, then runs them. It knows
-// the language and the commands that the host's script uses, Active Directory read from a file.
+// Stand-in for the PowerShell engine: it parses the language and commands that the host's script
+// uses into closures, then runs them.
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -19,18 +19,17 @@ namespace System.Management.Automation;
 internal delegate void Code(List<object> output);
 
 /// <summary>
-/// Parses and runs one script with PowerShell's dynamic scopes: a called function or script block
-/// gets a new scope on top of its caller's, so an event handler sees the locals of the code that
-/// showed its dialog. A script block is a Func of $_ to its output.
+/// Parses and runs one script. Scopes are dynamic: a called function or script block (a Func of $_
+/// to its output) gets one on top of its caller's, so an event handler sees its dialog's locals.
 /// </summary>
 internal class Interpreter
 {
     const StringComparison IgnoreCase = StringComparison.OrdinalIgnoreCase;
+    static readonly StringComparer NoCase = StringComparer.OrdinalIgnoreCase;
     static readonly string[] Switches = { "Force", "Append", "Recurse", "Unique" };
-    readonly List<Dictionary<string, object>> scopes = new() { new(StringComparer.OrdinalIgnoreCase) { ["true"] = true, ["false"] = false } };
-    readonly Dictionary<string, Code> functions = new(StringComparer.OrdinalIgnoreCase);
+    readonly List<Dictionary<string, object>> scopes = new() { new(NoCase) { ["true"] = true, ["false"] = false } };
+    readonly Dictionary<string, Code> functions = new(NoCase);
     readonly List<Component> created = new();
-    readonly Dictionary<string, Regex> patterns = new();
     string s;
     int p;
     // Where the expression just parsed can be assigned to, the code that assigns it.
@@ -45,59 +44,45 @@ internal class Interpreter
     internal void Run(Code main)
     {
         main(new List<object>());
-        // Mono finalizes undisposed forms on its own thread at exit, and crashes there once a
-        // dialog owned by the main window was shown.
+        // Mono crashes at exit finalizing undisposed forms once the main window owned a dialog.
         created.Reverse();
         created.ForEach(c => c?.Dispose());
     }
 
     List<object> Run(Code body, object current)
     {
-        scopes.Add(new(StringComparer.OrdinalIgnoreCase) { ["_"] = current });
+        scopes.Add(new(NoCase) { ["_"] = current });
         var output = Output(body);
         scopes.RemoveAt(scopes.Count - 1);
         return output;
     }
 
-    object Get(string name)
-    {
-        if (Scoped(ref name, "env:"))
-            return Environment.GetEnvironmentVariable(name);
-        for (int i = Scoped(ref name, "global:") ? 0 : scopes.Count - 1; i >= 0; i--)
-            if (scopes[i].TryGetValue(name, out var value))
-                return value;
-        return null;
-    }
+    // $env: names an environment variable, and $Global: the outermost scope alone.
+    object Get(string name) => name.StartsWith("env:", IgnoreCase) ? Environment.GetEnvironmentVariable(name.Substring(4))
+        : Scopes(name).LastOrDefault(scope => scope.ContainsKey(Local(name)))?[Local(name)];
 
-    void Set(string name, object value) => scopes[Scoped(ref name, "global:") ? 0 : scopes.Count - 1][name] = value;
+    void Set(string name, object value) => Scopes(name).Last()[Local(name)] = value;
 
-    static bool Scoped(ref string name, string scope)
-    {
-        bool found = name.StartsWith(scope, IgnoreCase);
-        name = found ? name.Substring(scope.Length) : name;
-        return found;
-    }
+    IEnumerable<Dictionary<string, object>> Scopes(string name) => name.StartsWith("global:", IgnoreCase) ? scopes.Take(1) : scopes;
 
-    // The parser: each method reads s from p on and returns the closure that does what it read.
+    static string Local(string name) => name.Substring(name.IndexOf(':') + 1);
+
+    // The parser: each method returns the closure that does what it read.
     char C => p < s.Length ? s[p] : '\0';
 
-    Exception Fail(string what) => new FormatException($"Parse error at line {s.Take(p).Count(c => c == '\n') + 1}: {what}");
+    Exception Fail(string what) => new FormatException($"Parse error at {p}: {what}");
 
-    // Reads what the pattern matches at p, without case, or returns null where it does not match.
+    // What the pattern matches at p, without case, and read; null where it does not match.
     string Read(string pattern)
     {
-        if (!patterns.TryGetValue(pattern, out var regex))
-            patterns[pattern] = regex = new Regex(@"\G(?:" + pattern + ")", RegexOptions.IgnoreCase);
-        var match = regex.Match(s, p);
+        var match = new Regex(@"\G(?:" + pattern + ")", RegexOptions.IgnoreCase).Match(s, p);
         p += match.Length;
         return match.Success ? match.Value : null;
     }
 
-    void Expect(string text) => _ = Read(Regex.Escape(text)) ?? throw Fail($"'{text}' expected");
+    void Expect(string text) => _ = Read(@"(\s|#.*)*" + Regex.Escape(text)) ?? throw Fail($"'{text}' expected");
 
     void Skip(bool lines = false) => Read(lines ? @"(\s|#.*)*" : @"([ \t\r]|#.*)*");
-
-    bool Keyword(string word) => Read(word + @"\b") != null;
 
     string Name(bool scoped = false) => Read(scoped ? @"\w+(:\w+)?" : @"\w+") ?? throw Fail("name expected");
 
@@ -136,57 +121,36 @@ internal class Interpreter
 
     Code Block()
     {
-        Skip(true);
         Expect("{");
         return Statements('}');
     }
 
     Code Statement()
     {
-        if (Keyword("function"))
+        if (Read(@"function\s+[\w-]+(\s*\(\s*\))?") is string header)
         {
-            Skip();
-            string name = Bare();
-            Skip();
-            if (C == '(')
-                Condition();
             var body = Block();
-            return o => functions[name] = body;
+            return o => functions[Regex.Split(header, @"[\s(]+")[1]] = body;
         }
-        if (Keyword("if"))
+        if (Read(@"if\s*\(") != null)
         {
-            var condition = Condition();
+            var condition = Pipe();
+            Expect(")");
             var then = Block();
-            int save = p;
-            Skip(true);
-            var otherwise = Keyword("else") ? Block() : null;
-            p = otherwise == null ? save : p;
+            var otherwise = Read(@"(\s|#.*)*else\b") != null ? Block() : null;
             return o => (Truth(Value(condition)) ? then : otherwise)?.Invoke(o);
         }
-        if (!Keyword("foreach"))
+        if (Read(@"foreach\s*\(\s*\$\w+\s+in\b") is not string loop)
             return Assignment(false);
-        Skip();
-        string variable = Regex.Match(Read(@"\(\s*\$\w+\s+in\b") ?? throw Fail("'($name in' expected"), @"\w+").Value;
-        var items = Condition(true);
-        var loop = Block();
+        string variable = loop.Split('$', ' ')[1];
+        var items = Pipe();
+        Expect(")");
+        var each = Block();
         return o => Items(Value(items)).ToList().ForEach(item =>
         {
             Set(variable, item);
-            loop(o);
+            each(o);
         });
-    }
-
-    // The parenthesized pipeline of if, foreach and function, its '(' already read where opened.
-    Code Condition(bool opened = false)
-    {
-        Skip(true);
-        if (!opened)
-            Expect("(");
-        Skip(true);
-        var pipe = C == ')' ? o => { } : Pipe();
-        Skip(true);
-        Expect(")");
-        return pipe;
     }
 
     Code Assignment(bool emit)
@@ -237,17 +201,16 @@ internal class Interpreter
 
     Func<List<object>, List<object>> Command()
     {
-        Read("&");
-        Skip();
+        Read(@"&\s*");
         string name = Bare();
         var parts = new List<(string Name, Func<object> Value)>();
         for (Skip(); !End(C); Skip())
         {
             string parameter = Read(@"-[a-z]\w*")?.Substring(1);
             Skip();
-            parts.Add((parameter, Switches.Contains(parameter, StringComparer.OrdinalIgnoreCase) ? () => true : Argument()));
+            parts.Add((parameter, Switches.Contains(parameter, NoCase) ? () => true : Argument()));
         }
-        return input => RunCommand(name.ToLowerInvariant(), parts.Where(part => part.Name != null).ToDictionary(part => part.Name, part => part.Value(), StringComparer.OrdinalIgnoreCase),
+        return input => RunCommand(name.ToLowerInvariant(), parts.Where(part => part.Name != null).ToDictionary(part => part.Name, part => part.Value(), NoCase),
             parts.Where(part => part.Name == null).Select(part => part.Value()).ToList(), input ?? new List<object>()).ToList();
     }
 
@@ -265,34 +228,22 @@ internal class Interpreter
         return Expand(Bare());
     }
 
-    // The odd pieces are variables, such as $env:HOMEDRIVE; the others are text with backtick escapes.
+    // Odd pieces are variables, such as $env:HOMEDRIVE; the rest is text with backtick escapes.
     Func<object> Expand(string text)
     {
         var pieces = Regex.Split(text, @"\$(\w+(?::\w+)?)").Select((piece, i) => i % 2 == 1 ? piece : Regex.Replace(piece, "`(.)", m => m.Value == "`n" ? "\n" : m.Groups[1].Value)).ToArray();
         return () => string.Concat(pieces.Select((piece, i) => i % 2 == 1 ? Str(Get(piece)) : piece));
     }
 
-    // Comparisons bind loosest; method arguments leave out the comma lists, as commas split them.
-    Func<object> Expression(bool comma = true)
+    // Comparisons bind loosest, then +, then the comma of arrays, left out in method arguments.
+    Func<object> Expression(bool comma = true, bool sum = false)
     {
-        var left = Sum(comma);
-        for (string op; (op = Read(@"-(eq|ne|like|split|replace)\b")) != null;)
+        var left = sum ? List(comma) : Expression(comma, true);
+        for (string op; (op = Read(sum ? @"\+(?!=)" : @"-(eq|ne|like|split|replace)\b")) != null;)
         {
             Skip(true);
-            var (l, right, name) = (left, Sum(comma), op.Substring(1).ToLowerInvariant());
+            var (l, right, name) = (left, sum ? List(comma) : Expression(comma, true), op.TrimStart('-').ToLowerInvariant());
             left = () => Binary(name, l(), right());
-        }
-        return left;
-    }
-
-    Func<object> Sum(bool comma)
-    {
-        var left = List(comma);
-        while (Read(@"\+(?!=)") != null)
-        {
-            Skip(true);
-            var (l, right) = (left, List(comma));
-            left = () => Add(l(), right());
         }
         return left;
     }
@@ -317,7 +268,7 @@ internal class Interpreter
             var operand = Unary();
             return () => !Truth(operand());
         }
-        if (TypeName() is string type && C != ':' && !End(C))
+        if (TypeName() is string type && C != ':')
         {
             var operand = Unary();
             return () => Cast(type, operand());
@@ -349,12 +300,8 @@ internal class Interpreter
                 continue;
             }
             var arguments = new List<Func<object>>();
-            for (Skip(true); Read(@"\)") == null; Skip(true))
-            {
+            for (Skip(true); Read(@"\)") == null; Read(","), Skip(true))
                 arguments.Add(Expression(false));
-                if (C != ')')
-                    Expect(",");
-            }
             setter = null;
             e = () => Call(target(), name, arguments.Select(a => a()).ToArray(), isStatic);
         }
@@ -389,13 +336,8 @@ internal class Interpreter
         {
             var entries = new List<(string Key, Code Value)>();
             for (Skip(true); Read("}") == null; Skip(true))
-            {
-                string key = Name();
-                Skip();
-                Expect("=");
-                entries.Add((key, Pipe()));
-            }
-            return () => entries.ToDictionary(entry => entry.Key, entry => Value(entry.Value), StringComparer.OrdinalIgnoreCase);
+                entries.Add((Name(), Read(@"\s*=") != null ? Pipe() : throw Fail("'=' expected")));
+            return () => entries.ToDictionary(entry => entry.Key, entry => Value(entry.Value), NoCase);
         }
         if (Read("{") != null)
         {
@@ -406,9 +348,6 @@ internal class Interpreter
         string type = TypeName() ?? throw Fail($"unexpected '{C}'");
         return () => FindType(type);
     }
-
-    // The runtime: values, conversions and binding as PowerShell does them.
-    static Dictionary<string, object> Hash() => new(StringComparer.OrdinalIgnoreCase);
 
     static List<object> Output(Code code)
     {
@@ -441,6 +380,7 @@ internal class Interpreter
         Func<object, object> replace = x => Regex.Replace(Str(x), r[0], r[1], RegexOptions.IgnoreCase);
         return op switch
         {
+            "+" => Add(a, b),
             "eq" => Equal(a, b),
             "ne" => !Equal(a, b),
             "like" => Like(a, b),
@@ -449,7 +389,7 @@ internal class Interpreter
         };
     }
 
-    // + joins strings, appends to arrays and adds numbers; on other values it fails, as PowerShell's does.
+    // + joins strings, appends to arrays and adds numbers; it fails on other values, as PowerShell's.
     static object Add(object a, object b) => a == null ? b : a is string text ? text + Str(b) : IsList(a) ? Items(a).Concat(Items(b)).ToArray()
         : Convert.ChangeType(Convert.ToDouble(a) + Convert.ToDouble(b), a.GetType());
 
@@ -473,25 +413,15 @@ internal class Interpreter
         result = v ?? (type.IsValueType ? Activator.CreateInstance(type) : null);
         if (v == null || type.IsInstanceOfType(v))
             return true;
+        EventHandler handler = (sender, e) => ((Func<object, List<object>>)v)(null);
         try
         {
-            if (type.IsArray)
-            {
-                var items = Items(v).Select(item => ConvertTo(item, type.GetElementType())).ToArray();
-                var array = Array.CreateInstance(type.GetElementType(), items.Length);
-                items.CopyTo(array, 0);
-                result = array;
-            }
-            else if (v is Func<object, List<object>> block)
-            {
-                EventHandler handler = (sender, e) => block(null);
-                result = Delegate.CreateDelegate(type, handler.Target, handler.Method);
-            }
-            else
-                result = type == typeof(string) ? Str(v)
-                    : type.IsEnum ? Enum.Parse(type, Str(v), true)
-                    : type.IsPrimitive ? Convert.ChangeType(v, type)
-                    : type.GetConstructor(new[] { v.GetType() }).Invoke(new[] { v });
+            result = type.IsArray ? new ArrayList(Items(v).Select(item => ConvertTo(item, type.GetElementType())).ToList()).ToArray(type.GetElementType())
+                : v is Func<object, List<object>> ? Delegate.CreateDelegate(type, handler.Target, handler.Method)
+                : type == typeof(string) ? Str(v)
+                : type.IsEnum ? Enum.Parse(type, Str(v), true)
+                : type.IsPrimitive ? Convert.ChangeType(v, type)
+                : type.GetConstructor(new[] { v.GetType() }).Invoke(new[] { v });
             return true;
         }
         catch
@@ -500,7 +430,7 @@ internal class Interpreter
         }
     }
 
-    // Of the overloads that the arguments convert to, the one that takes most of them as they are.
+    // Of the overloads that fit, the one that takes most arguments as they are.
     static object Bind(IEnumerable<MethodBase> overloads, object target, object[] arguments)
     {
         var best = overloads.Select(overload =>
@@ -510,10 +440,9 @@ internal class Interpreter
             bool fit = parameters.Length >= arguments.Length && parameters.Skip(arguments.Length).All(x => x.IsOptional)
                 && arguments.Select((a, i) => TryConvert(a, parameters[i].ParameterType, out converted[i])).All(x => x);
             return (overload, converted, score: fit ? arguments.Where((a, i) => parameters[i].ParameterType.IsInstanceOfType(a)).Count() : -1);
-        }).OrderByDescending(x => x.score).FirstOrDefault();
-        if (best.score < 0 || best.overload == null)
-            throw new MissingMethodException($"No overload takes these {arguments.Length} arguments.");
-        return best.overload is ConstructorInfo constructor ? constructor.Invoke(best.converted) : best.overload.Invoke(target, best.converted);
+        }).Where(x => x.score >= 0).OrderByDescending(x => x.score).FirstOrDefault();
+        var method = best.overload ?? throw new MissingMethodException($"No overload takes these {arguments.Length} arguments.");
+        return method is ConstructorInfo constructor ? constructor.Invoke(best.converted) : method.Invoke(target, best.converted);
     }
 
     static BindingFlags Flags(bool isStatic) => BindingFlags.Public | BindingFlags.IgnoreCase | (isStatic ? BindingFlags.Static : BindingFlags.Instance);
@@ -528,7 +457,7 @@ internal class Interpreter
         var member = target == null ? null : Field(isStatic ? (Type)target : target.GetType(), name, isStatic);
         object owner = isStatic ? null : target;
         return member is PropertyInfo property ? property.GetValue(owner) : member is FieldInfo field ? field.GetValue(owner)
-            : IsList(target) ? Collapse(Items(target).Select(item => Member(item, name, false)).Where(x => x != null).ToList()) : null;
+            : IsList(target) ? Collapse(Items(target).Select(item => Member(item, name, false)).ToList()) : null;
     }
 
     static void SetMember(object target, string name, object value)
@@ -547,7 +476,7 @@ internal class Interpreter
         return Bind(type.GetMethods(Flags(isStatic)).Where(m => m.Name.Equals(name, IgnoreCase)), target, arguments);
     }
 
-    // The commands. HKCU: paths are keys of the current user's registry, which Mono keeps under ~/.mono.
+    // HKCU: paths are the current user's registry, which Mono keeps under ~/.mono.
     static RegistryKey Key(string path) => Registry.CurrentUser.CreateSubKey(path.Substring(6).Replace('/', '\\'));
 
     static IEnumerable<object> Nothing(Action act)
@@ -562,12 +491,11 @@ internal class Interpreter
         return made;
     }
 
-    // Active Directory, which cannot be had here: the file named by AD_DIRECTORY holds one
-    // distinguished name a line, and a search base takes its whole subtree.
+    // Active Directory, which cannot be had here, is the file AD_DIRECTORY names: one DN a line.
     static IEnumerable<object> DirectoryEntries(string kind, string searchBase) =>
         from dn in File.ReadAllLines(Environment.GetEnvironmentVariable("AD_DIRECTORY"))
         where dn.StartsWith(kind, IgnoreCase) && dn.EndsWith(searchBase, IgnoreCase)
-        select new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["Name"] = dn.Split(',')[0].Substring(3), ["DistinguishedName"] = dn };
+        select new Dictionary<string, object>(NoCase) { ["Name"] = dn.Split(',')[0].Substring(3), ["DistinguishedName"] = dn };
 
     IEnumerable<object> RunCommand(string name, Dictionary<string, object> named, List<object> positional, List<object> input)
     {
@@ -575,9 +503,9 @@ internal class Interpreter
         // File paths take '\' as '/'.
         string path = Str(Parameter("Path", 0)), file = path.Replace('\\', '/'), parent = file.Substring(0, Math.Max(0, file.LastIndexOf('/')));
         bool registry = path.StartsWith("HKCU:", IgnoreCase);
-        Func<object, string> sortKey = item => Str(Parameter("Property", 0) is object property ? Member(item, Str(property), false) : item);
+        Func<object, string> sortKey = item => Str(Member(item, Str(Parameter("Property", 0)), false));
         var sorted = input.OrderBy(sortKey, StringComparer.CurrentCultureIgnoreCase);
-        var rows = input.Select(line => Str(line).Split(Str(Parameter("Delimiter", 1) ?? ",")[0]));
+        var rows = input.Select(line => Str(line).Split(Str(Parameter("Delimiter", 1))[0]));
         return name switch
         {
             "add-type" => Nothing(() => Assembly.LoadWithPartialName(Str(Parameter("AssemblyName", 0)))),
@@ -585,7 +513,7 @@ internal class Interpreter
             "test-path" => new object[] { registry ? Registry.CurrentUser.OpenSubKey(path.Substring(6)) != null : File.Exists(file) || Directory.Exists(file) },
             "mkdir" => new[] { Directory.CreateDirectory(file) },
             "get-content" => File.ReadAllLines(file),
-            "out-file" => Nothing(() => (named.ContainsKey("Append") ? File.AppendAllLines : (Action<string, IEnumerable<string>>)File.WriteAllLines)(Str(Parameter("FilePath", 0)).Replace('\\', '/'), input.Select(Str))),
+            "out-file" => Nothing(() => File.AppendAllLines(Str(Parameter("FilePath", 0)).Replace('\\', '/'), input.Select(Str))),
             "remove-item" when registry => Nothing(() => Key(parent).GetSubKeyNames().Where(x => Like(x, Path.GetFileName(file))).ToList().ForEach(Key(parent).DeleteSubKeyTree)),
             "remove-item" => Nothing(() => File.Delete(file)),
             "get-childitem" => new DirectoryInfo(file).GetFileSystemInfos(),
@@ -593,8 +521,8 @@ internal class Interpreter
             "new-item" => Nothing(() => Key(path + "\\" + Str(Parameter("Name", 1))).Close()),
             "new-itemproperty" or "set-itemproperty" => Nothing(() => Key(path).SetValue(Str(Parameter("Name", 1)), Str(Parameter("Value", 2)))),
             "where-object" or "where" => input.Where(item => Truth(Collapse(((Func<object, List<object>>)Parameter("FilterScript", 0))(item)))),
-            "sort-object" or "sort" => named.ContainsKey("Unique") ? sorted.GroupBy(sortKey, StringComparer.CurrentCultureIgnoreCase).Select(g => g.First()) : sorted,
-            "convertfrom-csv" => rows.Skip(1).Select(cells => rows.First().Select((header, i) => (header, i)).ToDictionary(x => x.header, x => (object)cells.ElementAtOrDefault(x.i), StringComparer.OrdinalIgnoreCase)),
+            "sort-object" or "sort" => named.ContainsKey("Unique") ? sorted.GroupBy(sortKey, NoCase).Select(g => g.First()) : sorted,
+            "convertfrom-csv" => rows.Skip(1).Select(cells => rows.First().Select((header, i) => (header, i)).ToDictionary(x => x.header, x => (object)cells.ElementAtOrDefault(x.i), NoCase)),
             "write-host" => Nothing(() => Console.WriteLine(Str(positional))),
             "get-adorganizationalunit" => DirectoryEntries("OU=", ""),
             "get-adcomputer" => DirectoryEntries("CN=", "," + Str(Parameter("SearchBase", 0))),
@@ -602,12 +530,11 @@ internal class Interpreter
         };
     }
 
-    // Any other name is a program on PATH. Mono splits the argument string as a shell does, so each
-    // argument is quoted to reach the program unchanged.
+    // Any other name is a program on PATH; Mono splits its argument string as a shell does.
     static IEnumerable<object> External(string name, List<object> arguments)
     {
         string program = Environment.GetEnvironmentVariable("PATH").Split(':').SelectMany(d => new[] { Path.Combine(d, name), Path.Combine(d, name + ".exe") }).FirstOrDefault(File.Exists)
-            ?? throw new FileNotFoundException($"The term '{name}' is not recognized as a command or program.");
+            ?? throw new FileNotFoundException($"'{name}' is not a command or program.");
         using var process = Process.Start(new ProcessStartInfo(program, string.Join(" ", arguments.Select(a => "\"" + Str(a).Replace("\"", "\\\"") + "\""))) { UseShellExecute = false, RedirectStandardOutput = true });
         for (string line; (line = process.StandardOutput.ReadLine()) != null;)
             yield return line;

@@ -26,8 +26,7 @@ public class Runspace
 }
 
 /// <summary>
-/// Runs its script on a thread of its runspace's apartment state, and keeps the script itself
-/// where the host adds it to the pipeline's commands.
+/// Runs the script added to its commands (itself here) on a thread of its runspace's apartment.
 /// </summary>
 public class Pipeline
 {
@@ -39,8 +38,7 @@ public class Pipeline
     public void AddScript(string text) => script += text;
 
     /// <summary>
-    /// Returns when the script ends. The whole script is parsed first, so a parse error stops all
-    /// of it, on the caller's thread as the engine's would.
+    /// Returns when the script ends. A parse error stops all of it before it runs.
     /// </summary>
     public void Invoke()
     {
