@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
@@ -142,7 +141,7 @@ internal class Interpreter
         }
         if (Read(@"foreach\s*\(\s*\$\w+\s+in\b") is not string loop)
             return Assignment(false);
-        string variable = loop.Split('$', ' ')[1];
+        string variable = loop.Split('$')[1].Split()[0];
         var items = Pipe();
         Expect(")");
         var each = Block();
