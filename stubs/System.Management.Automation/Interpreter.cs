@@ -446,14 +446,14 @@ internal class Interpreter
 
     static BindingFlags Flags(bool isStatic) => BindingFlags.Public | BindingFlags.IgnoreCase | (isStatic ? BindingFlags.Static : BindingFlags.Instance);
 
-    static MemberInfo Field(Type type, string name, bool isStatic) => type.GetMember(name, MemberTypes.Property | MemberTypes.Field, Flags(isStatic)).FirstOrDefault();
+    static MemberInfo FindMember(Type type, string name, bool isStatic) => type.GetMember(name, MemberTypes.Property | MemberTypes.Field, Flags(isStatic)).FirstOrDefault();
 
     // Member access on a collection yields each element's member.
     static object Member(object target, string name, bool isStatic)
     {
         if (target is IDictionary hash)
             return hash.Contains(name) ? hash[name] : null;
-        var member = target == null ? null : Field(isStatic ? (Type)target : target.GetType(), name, isStatic);
+        var member = target == null ? null : FindMember(isStatic ? (Type)target : target.GetType(), name, isStatic);
         object owner = isStatic ? null : target;
         return member is PropertyInfo property ? property.GetValue(owner) : member is FieldInfo field ? field.GetValue(owner)
             : IsList(target) ? Collapse(Items(target).Select(item => Member(item, name, false)).ToList()) : null;
@@ -463,7 +463,7 @@ internal class Interpreter
     {
         if (target is IDictionary hash)
             hash[name] = value;
-        else if (Field(target.GetType(), name, false) is PropertyInfo property)
+        else if (FindMember(target.GetType(), name, false) is PropertyInfo property)
             property.SetValue(target, ConvertTo(value, property.PropertyType));
         else
             throw new MissingMemberException($"No property '{name}'.");
