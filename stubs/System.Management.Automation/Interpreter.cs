@@ -91,7 +91,7 @@ internal class Interpreter
 
     static bool End(char c) => "\0\n;|)}".IndexOf(c) >= 0;
 
-    // An error ends only its own statement, and is shown unless $ErrorActionPreference silences it.
+    // An error ends only its own statement; the script silences errors ($ErrorActionPreference).
     Code Statements(char end)
     {
         var list = new List<Code>();
@@ -110,10 +110,8 @@ internal class Interpreter
             {
                 statement(o);
             }
-            catch (Exception e)
+            catch
             {
-                if (!"SilentlyContinue".Equals(Get("ErrorActionPreference") as string, IgnoreCase))
-                    Console.Error.WriteLine((e.InnerException ?? e).Message);
             }
         });
     }
@@ -471,7 +469,7 @@ internal class Interpreter
 
     static object Call(object target, string name, object[] arguments, bool isStatic)
     {
-        var type = isStatic ? (Type)target : target?.GetType() ?? throw new NullReferenceException("You cannot call a method on a null-valued expression.");
+        var type = isStatic ? (Type)target : target.GetType();
         return Bind(type.GetMethods(Flags(isStatic)).Where(m => m.Name.Equals(name, IgnoreCase)), target, arguments);
     }
 
@@ -512,7 +510,7 @@ internal class Interpreter
             "test-path" => new object[] { registry ? Registry.CurrentUser.OpenSubKey(path.Substring(6)) != null : File.Exists(file) || Directory.Exists(file) },
             "mkdir" => new[] { Directory.CreateDirectory(file) },
             "get-content" => File.ReadAllLines(file),
-            "out-file" => Nothing(() => File.AppendAllLines(Str(Parameter("FilePath", 0)).Replace('\\', '/'), input.Select(Str))),
+            "out-file" => Nothing(() => File.AppendAllLines(file, input.Select(Str))),
             "remove-item" when registry => Nothing(() => Key(parent).GetSubKeyNames().Where(x => Like(x, Path.GetFileName(file))).ToList().ForEach(Key(parent).DeleteSubKeyTree)),
             "remove-item" => Nothing(() => File.Delete(file)),
             "get-childitem" => new DirectoryInfo(file).GetFileSystemInfos(),
