@@ -42,7 +42,7 @@ Function RefreshServerItemsList(){
     $Servers = $null
     foreach($LoopOUs in Get-Content $ConfigPath\OU.Conf){
         if($Servers -eq $null){
-            $Servers  = Get-ADComputer -Filter * -SearchBase $LoopOUs
+            $Servers  = @(Get-ADComputer -Filter * -SearchBase $LoopOUs)
         }else{
             $Servers += Get-ADComputer -Filter * -SearchBase $LoopOUs
         }
@@ -171,7 +171,8 @@ $ImportOUMenuItem.Add_Click({
         $form.Close()
     })
 
-    # Show the form
+    # Show the form; only what Confirm selects in it is stored
+    $Global:selectedOus = $null
     $form.ShowDialog()
 
     foreach($qweLine in $selectedOus){
@@ -384,7 +385,7 @@ $aboutMenuItem.Add_Click({
 $Servers = $null
 foreach($LoopOUs in Get-Content $ConfigPath\OU.Conf){
     if($Servers -eq $null){
-        $Servers  = Get-ADComputer -Filter * -SearchBase $LoopOUs
+        $Servers  = @(Get-ADComputer -Filter * -SearchBase $LoopOUs)
     }else{
         $Servers += Get-ADComputer -Filter * -SearchBase $LoopOUs
     }
@@ -441,12 +442,15 @@ $rdpButton.AutoSize = $true
 $rdpButton.Location = New-Object System.Drawing.Point(55,330)
 $rdpButton.Add_Click({
 
-    $Global:ConnectServer = ($serverListBox.SelectedItem).ToString()
+    # An empty list has no server to connect to
+    if($serverListBox.SelectedItem){
+        $Global:ConnectServer = ($serverListBox.SelectedItem).ToString()
 
-    #Run Remote desktop in admin mode (mainly for Gateway servers)
-    & mstsc.exe /V:$ConnectServer /admin
+        #Run Remote desktop in admin mode (mainly for Gateway servers)
+        & mstsc.exe /V:$ConnectServer /admin
 
-    $form.Close()
+        $form.Close()
+    }
 
 })
 

@@ -16,7 +16,7 @@ namespace Aditus.Tests;
 public sealed class JobTests : IDisposable
 {
     static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/"));
-    const string Servers = "OU=Servers,DC=corp", Web = "OU=Web," + Servers, Hints = @"Software\Microsoft\Terminal Server Client\Servers\";
+    const string Servers = "OU=Servers,DC=corp", Web = "OU=Web," + Servers, Workstations = "OU=Workstations,DC=corp", Hints = @"Software\Microsoft\Terminal Server Client\Servers\";
     readonly string Config = Path.GetTempPath() + Guid.NewGuid() + "/Aditus";
     Form Window;
     Thread main;
@@ -112,8 +112,8 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void ListsOuComputersAndStandaloneNamesSortedOnce()
     {
-        Start("SRV-B\nsrv-a\n\nSRV-B\n", Servers);
-        Assert.Equal("APP01 DB01 srv-a SRV-B WEB01 WEB02", Listed);
+        Start("SRV-B\nsrv-a\n\nSRV-B\n", $"{Workstations}\n{Servers}");
+        Assert.Equal("APP01 DB01 PC01 srv-a SRV-B WEB01 WEB02", Listed);
     }
 
     [Fact]
@@ -178,14 +178,14 @@ public sealed class JobTests : IDisposable
     {
         Start("DB01\n");
         Menu("Add Server From OU");
-        Assert.Equal($"{Servers} {Web} OU=Workstations,DC=corp", Items(Find("Select OUs")));
+        Assert.Equal($"{Servers} {Web} {Workstations}", Items(Find("Select OUs")));
         Press("Select OUs", "Confirm", form =>
         {
-            form.Controls.OfType<TextBox>().Single().Text = "web";
-            Assert.Equal(Web, Items(form));
+            form.Controls.OfType<TextBox>().Single().Text = "work";
+            Assert.Equal(Workstations, Items(form));
             form.Controls.OfType<ListBox>().Single().SetSelected(0, true);
         });
-        Assert.Equal("DB01 WEB01 WEB02", Listed);
+        Assert.Equal("DB01 PC01", Listed);
     }
 
     [Fact]
