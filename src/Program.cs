@@ -19,7 +19,7 @@ namespace Aditus
             // one-character backslash string. Turning this into a regular string literal would
             // change those escapes; line breaks inside messages use the PowerShell backtick-n
             // instead.
-            string Script = @"
+            string script = @"
 #Aditus
 
 $ProgramVersionNumber = ""1.0.0""
@@ -94,7 +94,7 @@ $fileMenuItem.DropDownItems.Add($importMenuItem)
 #Add an event handler to the Import menu item's Click event
 $importMenuItem.Add_Click({
     [void][Reflection.Assembly]::LoadWithPartialName('Microsoft.VisualBasic')
-    $StandAloneName = $text = [Microsoft.VisualBasic.Interaction]::InputBox(""Please enter your standalone PC Name"", ""Add a standalone PC"")
+    $StandAloneName = [Microsoft.VisualBasic.Interaction]::InputBox(""Please enter your standalone PC Name"", ""Add a standalone PC"")
     if($StandAloneName -ne $null){
         $StandAloneName.ToUpper() | Out-File $ConfigPath\StandAlone.Conf  -Append -Force
     }
@@ -175,19 +175,19 @@ $ImportOUMenuItem.Add_Click({
     $Global:selectedOus = $null
     $form.ShowDialog()
 
-    foreach($qweLine in $selectedOus){
-       $qweLine | Out-File $ConfigPath\OU.Conf  -Append -Force
+    foreach($selectedOu in $selectedOus){
+       $selectedOu | Out-File $ConfigPath\OU.Conf  -Append -Force
     }
     RefreshServerItemsList
 })
 
 #Create an Import menu item
-$CredentialstMenuItem = New-Object System.Windows.Forms.ToolStripMenuItem
-$CredentialstMenuItem.Text = ""Add Credentials""
-$fileMenuItem.DropDownItems.Add($CredentialstMenuItem)
+$CredentialsMenuItem = New-Object System.Windows.Forms.ToolStripMenuItem
+$CredentialsMenuItem.Text = ""Add Credentials""
+$fileMenuItem.DropDownItems.Add($CredentialsMenuItem)
 
 #Add an event handler to the Import menu item's Click event
-$CredentialstMenuItem.Add_Click({
+$CredentialsMenuItem.Add_Click({
     
     # Create the form
     $form = New-Object System.Windows.Forms.Form
@@ -296,8 +296,8 @@ $fileMenuItem.DropDownItems.Add($ClearCredMenuItem)
 
 #Add an event handler to the Import menu item's Click event
 $ClearCredMenuItem.Add_Click({
-     $Q2DelConf = [System.Windows.Forms.MessageBox]::Show(""Press Yes to delete all stored RDP Credentials"",""Delete Credentials"", ""YesNo"" , ""Information"" , ""Button1"")
-     if($Q2DelConf -eq ""Yes""){
+     $QDelCred = [System.Windows.Forms.MessageBox]::Show(""Press Yes to delete all stored RDP Credentials"",""Delete Credentials"", ""YesNo"" , ""Information"" , ""Button1"")
+     if($QDelCred -eq ""Yes""){
         Remove-Item -Path ""HKCU:\Software\Microsoft\Terminal Server Client\Servers\*"" -Recurse
      }
 })
@@ -472,7 +472,7 @@ if ($UQuery){
     $connectButton.Location = New-Object System.Drawing.Point(135,330);
     $form.Controls.Add($connectButton);
 
-    $rdpbutton.visible = $fasle
+    $rdpbutton.visible = $false
     
     $controlButton = New-Object System.Windows.Forms.Button;
     $controlButton.Text = ""Control"";
@@ -517,7 +517,7 @@ $form.ShowDialog()
             Pipeline pipeline = runspace.CreatePipeline();
             // The whole script is added as a single command, so a parse error anywhere stops all
             // of it before any window appears.
-            pipeline.Commands.AddScript(Script);
+            pipeline.Commands.AddScript(script);
             // Invoke blocks for the whole life of the tool. The script ends with the main form's
             // ShowDialog, so this returns only after the window closes or an RDP, View or Control
             // click closes it. Results are discarded, and non-terminating errors inside the script
