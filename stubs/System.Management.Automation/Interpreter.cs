@@ -138,7 +138,7 @@ internal class Interpreter
             return o => (Truth(Value(condition)) ? then : otherwise)?.Invoke(o);
         }
         if (Read(@"foreach\s*\(\s*\$\w+\s+in\b") is not string loop)
-            return Assignment(false);
+            return Assignment();
         string variable = loop.Split('$')[1].Split()[0];
         var items = Pipe();
         Expect(")");
@@ -150,7 +150,7 @@ internal class Interpreter
         });
     }
 
-    Code Assignment(bool emit)
+    Code Assignment()
     {
         int start = p;
         var target = C == '$' ? Postfix() : null;
@@ -163,14 +163,8 @@ internal class Interpreter
             return Pipe();
         }
         Skip(true);
-        var value = Assignment(true);
-        return o =>
-        {
-            var v = op == "+=" ? Add(target(), Value(value)) : Value(value);
-            set(v);
-            if (emit)
-                o.Add(v);
-        };
+        var value = Pipe();
+        return o => set(op == "+=" ? Add(target(), Value(value)) : Value(value));
     }
 
     Code Pipe()
