@@ -11,9 +11,9 @@ using Xunit;
 namespace Aditus.Tests;
 
 /// <summary>
-/// Each job, done through the window of a start with its own config folder and the stand-ins.
+/// Each menu item and button, used through the window of a start with its own config folder and the stand-ins.
 /// </summary>
-public sealed class JobTests : IDisposable
+public sealed class WindowTests : IDisposable
 {
     static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/"));
     const string Servers = "OU=Servers,DC=corp", Web = "OU=Web," + Servers, Workstations = "OU=Workstations,DC=corp", Hints = @"Software\Microsoft\Terminal Server Client\Servers\";
